@@ -18,7 +18,7 @@ namespace Emgu.CV.GPU
         where TColor : struct, IColor
         where TDepth : struct
     {
-        private Image<TColor, TDepth> host;
+        internal Image<TColor, TDepth> Host;
 
         public GpuImage()
         {
@@ -29,23 +29,17 @@ namespace Emgu.CV.GPU
         /// </summary>
         public GpuImage(Image<TColor, TDepth> image)
         {
-            host = image.Convert<TColor, TDepth>();
+            Host = image.Convert<TColor, TDepth>();
         }
 
         public GpuImage(Size size)
         {
-            host = new Image<TColor, TDepth>(size);
-        }
-
-        internal Image<TColor, TDepth> Host
-        {
-            get { return host; }
-            set { host = value; }
+            Host = new Image<TColor, TDepth>(size);
         }
 
         public Size Size
         {
-            get { return host.Size; }
+            get { return Host.Size; }
         }
 
         /// <summary>
@@ -53,9 +47,9 @@ namespace Emgu.CV.GPU
         /// </summary>
         public GpuImage<Gray, TDepth>[] Split(Stream stream)
         {
-            GpuImage<Gray, TDepth>[] channels = new GpuImage<Gray, TDepth>[host.Data.GetLength(2)];
+            GpuImage<Gray, TDepth>[] channels = new GpuImage<Gray, TDepth>[Host.Data.GetLength(2)];
             for (int i = 0; i < channels.Length; i++)
-                channels[i] = new GpuImage<Gray, TDepth> { Host = host[i] };
+                channels[i] = new GpuImage<Gray, TDepth> { Host = Host[i] };
             return channels;
         }
 
@@ -63,7 +57,7 @@ namespace Emgu.CV.GPU
             where TOtherColor : struct, IColor
             where TOtherDepth : struct
         {
-            return new GpuImage<TOtherColor, TOtherDepth> { Host = host.Convert<TOtherColor, TOtherDepth>() };
+            return new GpuImage<TOtherColor, TOtherDepth> { Host = Host.Convert<TOtherColor, TOtherDepth>() };
         }
 
         /// <summary>
@@ -71,7 +65,7 @@ namespace Emgu.CV.GPU
         /// </summary>
         public Image<TColor, TDepth> ToImage()
         {
-            return host.Convert<TColor, TDepth>();
+            return Host.Convert<TColor, TDepth>();
         }
 
         /// <summary>
@@ -79,8 +73,8 @@ namespace Emgu.CV.GPU
         /// </summary>
         public Matrix<TDepth> ToMatrix()
         {
-            TDepth[,] data = new TDepth[host.Height, host.Width];
-            Buffer.BlockCopy(host.Data, 0, data, 0, Buffer.ByteLength(data));
+            TDepth[,] data = new TDepth[Host.Height, Host.Width];
+            Buffer.BlockCopy(Host.Data, 0, data, 0, Buffer.ByteLength(data));
             return new Matrix<TDepth>(data);
         }
 
