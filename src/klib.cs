@@ -1466,9 +1466,9 @@ namespace raltador
                     dist.Add(peak[1] - peak[0]);
                     for (int i = 2; i < 15 && i < peak.Length; ++i)
                     {
-                        // New groups appended during this loop are also visited in the same pass,
-                        // because the bound is re-read every iteration.
-                        for (int j = 0; j < (dist.ToArray()).Length; ++j)
+                        // A gap joins the first group it fits, or else starts a new group once.
+                        bool joined = false;
+                        for (int j = 0; j < (dist.ToArray()).Length && !joined; ++j)
                         {
                             if (Math.Abs(peak[i] - peak[i - 1] - dist[j]) <= 5)
                             {
@@ -1476,12 +1476,13 @@ namespace raltador
                                 // of 104 gives (200+104)/3 ≈ 101.3.
                                 dist[j] = (((cars[j]) * (dist[j])) + peak[i] - peak[i - 1]) / ((cars[j]) + 1);
                                 cars[j]++;
+                                joined = true;
                             }
-                            else
-                            {
-                                dist.Add(peak[i] - peak[i - 1]);
-                                cars.Add(1);
-                            }
+                        }
+                        if (!joined)
+                        {
+                            dist.Add(peak[i] - peak[i - 1]);
+                            cars.Add(1);
                         }
                     }
                     lastly = cars.IndexOf(cars.Max());
@@ -2830,18 +2831,20 @@ namespace raltador
                         dist.Add(peak[1] - peak[0]);
                         for (int i = 2; i < 15 && i < peak.Length; ++i)
                         {
-                            for (int j = 0; j < (dist.ToArray()).Length; ++j)
+                            bool joined = false;
+                            for (int j = 0; j < (dist.ToArray()).Length && !joined; ++j)
                             {
                                 if (Math.Abs(peak[i] - peak[i - 1] - dist[j]) <= 5)
                                 {
                                     dist[j] = (((cars[j]) * (dist[j])) + peak[i] - peak[i - 1]) / ((cars[j]) + 1);
                                     cars[j]++;
+                                    joined = true;
                                 }
-                                else
-                                {
-                                    dist.Add(peak[i] - peak[i - 1]);
-                                    cars.Add(1);
-                                }
+                            }
+                            if (!joined)
+                            {
+                                dist.Add(peak[i] - peak[i - 1]);
+                                cars.Add(1);
                             }
                         }
                         lastly = cars.IndexOf(cars.Max());

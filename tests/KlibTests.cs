@@ -164,6 +164,30 @@ public class KlibTests : IClassFixture<KlibFixture>
         Assert.Equal(period, values[46]);
     }
 
+    /// <summary>
+    /// Stripes 30 px wide at gaps of 140, 80, 70, 70 and 60 from the last column, and one ending at
+    /// the first. The peaks left stand at 218, 278, 358 and 428: gaps of 60, 80 and 70, more than
+    /// 5 apart, so each gap is a group of one. The first group wins, and 60 × 1 ≤ 100 gives no
+    /// period (1500) on both back ends.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void IrregularStripesHaveNoRepeatPeriod(bool cuda)
+    {
+        string file = Draw(Color.White, g =>
+        {
+            foreach (int x in new[] { 499, 359, 279, 209, 139, 79, -29 })
+                g.FillRectangle(Brushes.Black, x, 0, 30, 500);
+        });
+        features.SetCUDA(cuda);
+
+        double[] values = features.ExtractFeatures(file);
+
+        Assert.Equal(4, values[0]);
+        Assert.Equal(1500, values[46]);
+    }
+
     [Theory]
     // L 100, a 0, b 0: rule 23 (white, a and b in the middle).
     [InlineData(255, 255, 255, 44)]
