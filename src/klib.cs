@@ -621,6 +621,7 @@ namespace raltador
                 gray1gup = new GpuImage<Gray, byte>(gray1);
                 gray2gup = new GpuImage<Gray, byte>(gray2);
                 img3gup = new GpuImage<Bgr, byte>(simg2.Size);
+                img3.Dispose();
                 img3 = new Image<Bgr, byte>(simg2.Size);
 
                 // High threshold 100 and low 50, aperture 3. These fix which edges exist and so
@@ -732,9 +733,12 @@ namespace raltador
                     fba[i] = 0;
                     fgr[i] = 0;
                 }
-                Matrix<byte> blm = simg2.Split(null)[0].ToMatrix();
-                Matrix<byte> grm = simg2.Split(null)[1].ToMatrix();
-                Matrix<byte> rem = simg2.Split(null)[2].ToMatrix();
+                GpuImage<Gray, byte>[] channels = simg2.Split(null);
+                Matrix<byte> blm = channels[0].ToMatrix();
+                Matrix<byte> grm = channels[1].ToMatrix();
+                Matrix<byte> rem = channels[2].ToMatrix();
+                foreach (GpuImage<Gray, byte> channel in channels)
+                    channel.Dispose();
                 for (int i = 0; (i < simg2.Size.Height); i++)
                 {
                     for (int j = 0; (j < simg2.Size.Width); j++)
@@ -885,9 +889,12 @@ namespace raltador
                 {
                     rl[i] = 0;
                 }
-                Matrix<byte> blm = simg2.Split(null)[0].ToMatrix();
-                Matrix<byte> grm = simg2.Split(null)[1].ToMatrix();
-                Matrix<byte> rem = simg2.Split(null)[2].ToMatrix();
+                GpuImage<Gray, byte>[] channels = simg2.Split(null);
+                Matrix<byte> blm = channels[0].ToMatrix();
+                Matrix<byte> grm = channels[1].ToMatrix();
+                Matrix<byte> rem = channels[2].ToMatrix();
+                foreach (GpuImage<Gray, byte> channel in channels)
+                    channel.Dispose();
                 var arr = Enumerable.Range(0, simg2.Size.Height);
 
                 Parallel.ForEach(arr, x =>
@@ -1258,15 +1265,18 @@ namespace raltador
             /// </summary>
             private IList<double> Horizontalsmoothpre(GpuImage<Bgr, byte> img)
             {
-                GpuImage<Gray, Byte> blue = img.Split(null)[0];
-                GpuImage<Gray, Byte> green = img.Split(null)[1];
-                GpuImage<Gray, Byte> red = img.Split(null)[2];
+                GpuImage<Gray, Byte>[] channels = img.Split(null);
+                GpuImage<Gray, Byte> blue = channels[0];
+                GpuImage<Gray, Byte> green = channels[1];
+                GpuImage<Gray, Byte> red = channels[2];
                 var peaks = new double[blue.Size.Width + 1];
                 var peakg = new double[green.Size.Width + 1];
                 var peakr = new double[red.Size.Width + 1];
                 peaks = Horizontaltek(blue);
                 peakg = Horizontaltek(green);
                 peakr = Horizontaltek(red);
+                foreach (GpuImage<Gray, Byte> channel in channels)
+                    channel.Dispose();
                 double[] peak = new double[peaks.Length];
                 for (int i = 0; i < (peak.Length); ++i)
                 {
@@ -1306,7 +1316,9 @@ namespace raltador
                         var gram2 = gray.GetSubRect(new Rectangle(gray.Width - i, 0, i, gray.Height));
                         // Equal-sized template and image give a single normalised score. Each i
                         // writes its own slot, so parallel writes do not overlap.
-                        pea[i - 2] = gram.MatchTemplate(gram2, TM_TYPE.CV_TM_CCOEFF_NORMED).Data[0, 0, 0];
+                        var score = gram.MatchTemplate(gram2, TM_TYPE.CV_TM_CCOEFF_NORMED);
+                        pea[i - 2] = score.Data[0, 0, 0];
+                        score.Dispose();
                         gram.Dispose();
                         gram2.Dispose();
                         GC.Collect();
@@ -1800,6 +1812,7 @@ namespace raltador
                         gimg2[i, j] = gimg[((gimg.Height / 2) + i), j];
                     }
                 }
+                gimg.Dispose();
                 gimg = simg[0].Convert<Gray, byte>().PyrDown().PyrUp();
                 for (int p = 8; p < simg.Height - 8; p += hor)
                 {
@@ -1829,6 +1842,7 @@ namespace raltador
                         bgimg2[i, j] = bgimg[((bgimg.Height / 2) + i), j];
                     }
                 }
+                bgimg.Dispose();
                 bgimg = simg[1].Convert<Gray, byte>().PyrDown().PyrUp();
                 for (int p = 8; p < simg.Height - 8; p += hor)
                 {
@@ -1858,6 +1872,7 @@ namespace raltador
                         cgimg2[i, j] = cgimg[((cgimg.Height / 2) + i), j];
                     }
                 }
+                cgimg.Dispose();
                 cgimg = simg[2].Convert<Gray, byte>().PyrDown().PyrUp();
                 for (int p = 8; p < simg.Height - 8; p += hor)
                 {
@@ -2686,7 +2701,9 @@ namespace raltador
                         {
                             var gram = gray.GetSubRect(new Rectangle(0, 0, i, gray.Height));
                             var gram2 = gray.GetSubRect(new Rectangle(gray.Width - i, 0, i, gray.Height));
-                            pea[i - 2] = gram.MatchTemplate(gram2, TM_TYPE.CV_TM_CCOEFF_NORMED).Data[0, 0, 0];
+                            var score = gram.MatchTemplate(gram2, TM_TYPE.CV_TM_CCOEFF_NORMED);
+                            pea[i - 2] = score.Data[0, 0, 0];
+                            score.Dispose();
                             gram.Dispose();
                             gram2.Dispose();
                             GC.Collect();
