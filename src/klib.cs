@@ -202,11 +202,6 @@ namespace raltador
         /// </summary>
         public klib()
         {
-            // These allocations are replaced by the Matr results below. Only the sizes matter as a
-            // record of the table shapes.
-            u1 = new double[v1.Length, X1.Length];
-            u2 = new double[v2.Length, X2.Length];
-            u3 = new double[v3.Length, X3.Length];
             for (int i = 0; i < X1.Length; i++)
                 X1[i] = i;
             // Seeds 5, 15, …, 95 spread evenly over L 0..100.
@@ -240,8 +235,7 @@ namespace raltador
         /// </summary>
         public double[] ExtractFeatures(string FileName)
         {
-            // This array is replaced by the extractor's result. Its length documents the contract.
-            double[] z = new double[47];
+            double[] z;
             if (CUDA)
             {
                 z = gp.ExtractFeatures(FileName);
@@ -280,20 +274,9 @@ namespace raltador
             Image<Gray, byte> gimg;
             Image<Gray, byte> gimg2;
             Image<Gray, byte> gimg3;
-            GpuImage<Bgr, byte> img3gup;
             GpuImage<Gray, byte> gray0gup = new GpuImage<Gray, byte>();
             GpuImage<Gray, byte> gray1gup = new GpuImage<Gray, byte>();
             GpuImage<Gray, byte> gray2gup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, byte> gimggup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, float> gimg4gup = new GpuImage<Gray, float>();
-            GpuImage<Gray, byte> gimgagup = new GpuImage<Gray, byte>();
-
-            GpuImage<Gray, byte> bgimggup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, float> bgimg4gup = new GpuImage<Gray, float>();
-
-            GpuImage<Gray, byte> cgimggup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, float> cgimg4gup = new GpuImage<Gray, float>();
-
             GpuImage<Gray, byte> agimggup = new GpuImage<Gray, byte>();
             GpuImage<Gray, byte> agimg2gup = new GpuImage<Gray, byte>();
             GpuImage<Gray, byte> agimg3gup = new GpuImage<Gray, byte>();
@@ -352,7 +335,6 @@ namespace raltador
                         Contour<Point> approxcir = c.ApproxPoly(c.Perimeter * 0.01, storage);
                         if (approxrec.Total == 4)
                         {
-                            IsRec = true;
                             Point[] pts = approxrec.ToArray();
                             LineSegment2D[] edges = PointCollection.PolyLine(pts, true);
                             for (int i = 0; i < edges.Length; i++)
@@ -399,7 +381,6 @@ namespace raltador
                         }
                         else if (approxcir.Total == 4)
                         {
-                            IsRec = true;
                             Point[] pts = approxcir.ToArray();
                             LineSegment2D[] edges = PointCollection.PolyLine(pts, true);
                             for (int i = 0; i < edges.Length; i++)
@@ -474,8 +455,6 @@ namespace raltador
                 {
                     if ((BlockCount + SetengahCount) >= 600)
                     {
-                        // This sum is not used after the return.
-                        BlockCount = BlockCount + SetengahCount;
                         return "2";
                     }
                     else
@@ -620,7 +599,6 @@ namespace raltador
                 gray0gup = new GpuImage<Gray, byte>(gray0);
                 gray1gup = new GpuImage<Gray, byte>(gray1);
                 gray2gup = new GpuImage<Gray, byte>(gray2);
-                img3gup = new GpuImage<Bgr, byte>(simg2.Size);
                 img3.Dispose();
                 img3 = new Image<Bgr, byte>(simg2.Size);
 
@@ -695,7 +673,6 @@ namespace raltador
                 gray0gup.Dispose();
                 gray1gup.Dispose();
                 gray2gup.Dispose();
-                img3gup.Dispose();
                 storage.Dispose();
                 System.GC.Collect();
                 return temp;
@@ -1269,12 +1246,9 @@ namespace raltador
                 GpuImage<Gray, Byte> blue = channels[0];
                 GpuImage<Gray, Byte> green = channels[1];
                 GpuImage<Gray, Byte> red = channels[2];
-                var peaks = new double[blue.Size.Width + 1];
-                var peakg = new double[green.Size.Width + 1];
-                var peakr = new double[red.Size.Width + 1];
-                peaks = Horizontaltek(blue);
-                peakg = Horizontaltek(green);
-                peakr = Horizontaltek(red);
+                double[] peaks = Horizontaltek(blue);
+                double[] peakg = Horizontaltek(green);
+                double[] peakr = Horizontaltek(red);
                 foreach (GpuImage<Gray, Byte> channel in channels)
                     channel.Dispose();
                 double[] peak = new double[peaks.Length];
@@ -1283,8 +1257,7 @@ namespace raltador
                     peak[i] = peaks[i] + peakg[i] + peakr[i];
                 }
                 peak = smooth(peak);
-                var peakk = peak.ToList();
-                return peakk;
+                return peak.ToList();
             }
 
             /// <summary>
@@ -1295,7 +1268,6 @@ namespace raltador
             private double[] Horizontaltek(GpuImage<Gray, byte> gramy)
             {
                 Image<Gray, byte> gray = gramy.ToImage();
-                List<double> hor = new List<double>();
                 double[] pea = new double[gray.Width + 1];
                 int numOfIterations = gray.Width;
                 // i runs 0..Width-2. Values below 2 are skipped by the guard, so the last entries
@@ -1357,10 +1329,8 @@ namespace raltador
             {
                 List<int> peaks = new List<int>();
                 List<int> fpeaks = new List<int>();
-                List<int> realpeak = new List<int>();
                 List<double> allpeaks = new List<double>();
                 List<double> fallpeaks = new List<double>();
-                List<double> highs = new List<double>();
                 var rangeOfPeaksInOneDirection = rangeOfPeaks / 2;
                 for (int i = 0; i < values.Count; i++)
                 {
@@ -1378,7 +1348,7 @@ namespace raltador
                     }
                 }
                 // The first and last peaks are dropped, and so is index 498.
-                for (int i = 1; i < (peaks.ToArray()).Length - 1; i++)
+                for (int i = 1; i < peaks.Count - 1; i++)
                 {
                     if (peaks[i] != 498)
                     {
@@ -1387,7 +1357,7 @@ namespace raltador
                     }
                 }
                 // Elem needs at least two peaks. With 0 or 1 the list is returned as it is.
-                if ((fpeaks.ToArray()).Length > 1)
+                if (fpeaks.Count > 1)
                 {
                     fpeaks = Elem(fpeaks, fallpeaks);
                 }
@@ -1421,11 +1391,11 @@ namespace raltador
                     list = 0;
                 }
                 int isthere = 0;
-                for (int i = list + 1; i < peaks.ToArray().Length; i++)
+                for (int i = list + 1; i < peaks.Count; i++)
                 {
                     List<double> diff = new List<double>();
                     isthere = 0;
-                    for (int j = 0; j < high.ToArray().Length; j++)
+                    for (int j = 0; j < high.Count; j++)
                     {
                         if (((high[j] - highs[i]) <= 0.18 && highs[i] - high[j] <= 0.5))
                         {
@@ -1480,7 +1450,7 @@ namespace raltador
                     {
                         // A gap joins the first group it fits, or else starts a new group once.
                         bool joined = false;
-                        for (int j = 0; j < (dist.ToArray()).Length && !joined; ++j)
+                        for (int j = 0; j < dist.Count && !joined; ++j)
                         {
                             if (Math.Abs(peak[i] - peak[i - 1] - dist[j]) <= 5)
                             {
@@ -1582,8 +1552,7 @@ namespace raltador
                 Image<Bgr, Byte> path = new Image<Bgr, byte>(kt);
                 simg2 = new GpuImage<Bgr, byte>(path);
                 double[] X = new double[47];
-                double y = double.Parse(Shape());
-                X[0] = y;
+                X[0] = double.Parse(Shape());
                 double[] fy = Histolab();
                 double[] rl = histomam();
                 for (int i = 0; i < 30; ++i)
@@ -1681,7 +1650,6 @@ namespace raltador
                         Contour<Point> approxcir = c.ApproxPoly(c.Perimeter * 0.01, storage);
                         if (approxrec.Total == 4)
                         {
-                            IsRec = true;
                             Point[] pts = approxrec.ToArray();
                             LineSegment2D[] edges = PointCollection.PolyLine(pts, true);
                             for (int i = 0; i < edges.Length; i++)
@@ -1720,7 +1688,6 @@ namespace raltador
                         }
                         else if (approxcir.Total == 4)
                         {
-                            IsRec = true;
                             Point[] pts = approxcir.ToArray();
                             LineSegment2D[] edges = PointCollection.PolyLine(pts, true);
                             for (int i = 0; i < edges.Length; i++)
@@ -1784,7 +1751,6 @@ namespace raltador
                 {
                     if ((BlockCount + SetengahCount) >= 600)
                     {
-                        BlockCount = BlockCount + SetengahCount;
                         return "2";
                     }
                     else
@@ -1976,8 +1942,6 @@ namespace raltador
                 Bgr color;
                 string temp = null;
                 MemStorage storage = new MemStorage();
-                Gray cannythreshold = new Gray(100);
-                Gray cannythreshold2 = new Gray(50);
                 Contour<Point> contours;
                 List<Contour<Point>> contour = new List<Contour<Point>>();
 
@@ -2661,20 +2625,16 @@ namespace raltador
                 Image<Gray, Byte> blue = img[0];
                 Image<Gray, Byte> green = img[1];
                 Image<Gray, Byte> red = img[2];
-                double[] peaks = new double[blue.Width + 1];
-                double[] peakg = new double[green.Width + 1];
-                double[] peakr = new double[red.Width + 1];
-                peaks=Horizontaltek(blue);
-                peakg=Horizontaltek(green);
-                peakr=Horizontaltek(red);
+                double[] peaks = Horizontaltek(blue);
+                double[] peakg = Horizontaltek(green);
+                double[] peakr = Horizontaltek(red);
                 double[] peak = new double[peaks.Length];
                 for (int i = 0; i < (peak.Length); ++i)
                 {
                     peak[i] = peaks[i] + peakg[i] + peakr[i];
                 }
                 peak = smooth(peak);
-                IList<double> peakk = peak.ToList();
-                return peakk;
+                return peak.ToList();
             }
 
             /// <summary>
@@ -2683,7 +2643,6 @@ namespace raltador
             /// </summary>
             private double[] Horizontaltek(Image<Gray, byte> gray)
             {
-                List<double> hor = new List<double>();
                 double[] pea = new double[gray.Width + 1];
                 var numOfIterations = gray.Width;
                 int[] arr = new int[numOfIterations - 1];
@@ -2736,10 +2695,8 @@ namespace raltador
             {
                 List<int> peaks = new List<int>();
                 List<int> fpeaks = new List<int>();
-                List<int> realpeak = new List<int>();
                 List<double> allpeaks = new List<double>();
                 List<double> fallpeaks = new List<double>();
-                List<double> highs = new List<double>();
                 var rangeOfPeaksInOneDirection = rangeOfPeaks / 2;
                 for (int i = 0; i < values.Count; i++)
                 {
@@ -2757,7 +2714,7 @@ namespace raltador
                     }
                 }
                 // The first peak, the last peak and index 498 are excluded.
-                for (int i = 1; i < (peaks.ToArray()).Length - 1; i++)
+                for (int i = 1; i < peaks.Count - 1; i++)
                 {
                     if (peaks[i] != 498)
                     {
@@ -2765,7 +2722,7 @@ namespace raltador
                         fpeaks.Add(peaks[i]);
                     }
                 }
-                if ((fpeaks.ToArray()).Length > 1)
+                if (fpeaks.Count > 1)
                 {
                     fpeaks = Elem(fpeaks, fallpeaks);
                 }
@@ -2796,11 +2753,11 @@ namespace raltador
                     list = 0;
                 }
                 int isthere = 0;
-                for (int i = list + 1; i < peaks.ToArray().Length; i++)
+                for (int i = list + 1; i < peaks.Count; i++)
                 {
                     List<double> diff = new List<double>();
                     isthere = 0;
-                    for (int j = 0; j < high.ToArray().Length; j++)
+                    for (int j = 0; j < high.Count; j++)
                     {
                         if (((high[j] - highs[i]) <= 0.18 && highs[i] - high[j] <= 0.5))
                         {
@@ -2849,7 +2806,7 @@ namespace raltador
                         for (int i = 2; i < 15 && i < peak.Length; ++i)
                         {
                             bool joined = false;
-                            for (int j = 0; j < (dist.ToArray()).Length && !joined; ++j)
+                            for (int j = 0; j < dist.Count && !joined; ++j)
                             {
                                 if (Math.Abs(peak[i] - peak[i - 1] - dist[j]) <= 5)
                                 {
@@ -2941,8 +2898,7 @@ namespace raltador
                 Bitmap kt = new Bitmap(FileName);
                 simg = new Image<Bgr, byte>(kt);
                 double[] X = new double[47];
-                double y = double.Parse(Shape());
-                X[0] = y;
+                X[0] = double.Parse(Shape());
                 double[] fy = Histolab();
                 double[] rl = histomam();
                 for (int i = 0; i < 30; ++i)
