@@ -205,17 +205,17 @@ namespace raltador
             for (int i = 0; i < X1.Length; i++)
                 X1[i] = i;
             // Seeds 5, 15, …, 95 spread evenly over L 0..100.
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < v1.Length; i++)
                 v1[i] = 5 + 10 * i;
             for (int i = 0; i < X2.Length; i++)
                 X2[i] = i;
             // Seeds 9, 27, …, 171 spread over the 185 a bins.
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < v2.Length; i++)
                 v2[i] = 9 + 18 * i;
             for (int i = 0; i < X3.Length; i++)
                 X3[i] = i;
             // Seeds 10, 30, …, 190 spread over the 203 b bins.
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < v3.Length; i++)
                 v3[i] = 10 + 20 * i;
             // Fuzzifier 2 and tolerance 1e-10 apply to all three tables. Changing either changes
             // every histogram feature and invalidates anything trained on them.
@@ -1555,11 +1555,11 @@ namespace raltador
                 X[0] = double.Parse(Shape());
                 double[] fy = Histolab();
                 double[] rl = histomam();
-                for (int i = 0; i < 30; ++i)
+                for (int i = 0; i < fy.Length; ++i)
                 {
                     X[i + 1] = fy[i];
                 }
-                for (int i = 0; i < 15; ++i)
+                for (int i = 0; i < rl.Length; ++i)
                 {
                     X[i + 31] = rl[i];
                 }
@@ -2901,11 +2901,11 @@ namespace raltador
                 X[0] = double.Parse(Shape());
                 double[] fy = Histolab();
                 double[] rl = histomam();
-                for (int i = 0; i < 30; ++i)
+                for (int i = 0; i < fy.Length; ++i)
                 {
                     X[i + 1] = fy[i];
                 }
-                for (int i = 0; i < 15; ++i)
+                for (int i = 0; i < rl.Length; ++i)
                 {
                     X[i + 31] = rl[i];
                 }
