@@ -721,19 +721,19 @@ namespace raltador
                     for (int j = 0; (j < simg2.Size.Width); j++)
                     {
                         // Channels are passed as B, G, R to match RGBtoXYZ's parameter order.
-                        double[] XYZ = XYZtoLAB(RGBtoXYZ(blm.Data[i,j], grm.Data[i,j], rem.Data[i,j]));
+                        double[] LAB = XYZtoLAB(RGBtoXYZ(blm.Data[i,j], grm.Data[i,j], rem.Data[i,j]));
 
                         // L is expected in 0..100, so it fits the 101 bins after rounding.
                         // Convert.ToInt32 rounds halves to the even neighbour.
-                        ky[Convert.ToInt32(XYZ[0])] = ky[Convert.ToInt32(XYZ[0])] + 1;
+                        ky[Convert.ToInt32(LAB[0])] = ky[Convert.ToInt32(LAB[0])] + 1;
 
                         // The offset 86.2 moves a into 0..184. For example, a = -86.18 goes to bin
                         // 0, and a = 98.2 to bin 184.
-                        kba[Convert.ToInt32(XYZ[1] + 86.2)] = kba[Convert.ToInt32(XYZ[1] + 86.2)] + 1;
+                        kba[Convert.ToInt32(LAB[1] + 86.2)] = kba[Convert.ToInt32(LAB[1] + 86.2)] + 1;
 
                         // The offset 107.86 moves b into 0..202. For example, b = -107.86 goes to
                         // bin 0, and b = 94.5 to bin 202.
-                        kgr[Convert.ToInt32(XYZ[2] + 107.86)] = kgr[Convert.ToInt32(XYZ[2] + 107.86)] + 1;
+                        kgr[Convert.ToInt32(LAB[2] + 107.86)] = kgr[Convert.ToInt32(LAB[2] + 107.86)] + 1;
                     }
                 }
                 // Counts become fractions of the pixel count. A zero-sized image would divide by
@@ -878,8 +878,8 @@ namespace raltador
                 {
                     for (int y = 0; y < simg2.Size.Width; y++)
                     {
-                        double[] XYZ = XYZtoLAB(RGBtoXYZ(blm.Data[x,y], grm.Data[x,y], rem.Data[x,y]));
-                        double[] con = norm(cons(rules(XYZ[0], XYZ[1], XYZ[2])));
+                        double[] LAB = XYZtoLAB(RGBtoXYZ(blm.Data[x,y], grm.Data[x,y], rem.Data[x,y]));
+                        double[] con = norm(cons(rules(LAB[0], LAB[1], LAB[2])));
                         ma[(x * simg2.Size.Width) + y] = con;
                     }
                 });
@@ -1228,10 +1228,10 @@ namespace raltador
                     var fp = Horizontalsmoothpre(simg2);
                     // Peaks are searched with windows of 10, 20 and 30. choose prefers the 20
                     // result, then 30, then 10.
-                    int pra = boy(FindPeaks(fp, 10));
-                    int pri = boy(FindPeaks(fp, 20));
-                    int pru = boy(FindPeaks(fp, 30));
-                    temp = choose(pra, pri, pru);
+                    int period10 = boy(FindPeaks(fp, 10));
+                    int period20 = boy(FindPeaks(fp, 20));
+                    int period30 = boy(FindPeaks(fp, 30));
+                    temp = choose(period10, period20, period30);
                 }
                 System.GC.Collect();
                 return temp;
@@ -1246,15 +1246,15 @@ namespace raltador
                 GpuImage<Gray, Byte> blue = channels[0];
                 GpuImage<Gray, Byte> green = channels[1];
                 GpuImage<Gray, Byte> red = channels[2];
-                double[] peaks = Horizontaltek(blue);
+                double[] peakb = Horizontaltek(blue);
                 double[] peakg = Horizontaltek(green);
                 double[] peakr = Horizontaltek(red);
                 foreach (GpuImage<Gray, Byte> channel in channels)
                     channel.Dispose();
-                double[] peak = new double[peaks.Length];
+                double[] peak = new double[peakb.Length];
                 for (int i = 0; i < (peak.Length); ++i)
                 {
-                    peak[i] = peaks[i] + peakg[i] + peakr[i];
+                    peak[i] = peakb[i] + peakg[i] + peakr[i];
                 }
                 peak = smooth(peak);
                 return peak.ToList();
@@ -1265,9 +1265,9 @@ namespace raltador
             /// columns, and the score is stored at index i-2. A high score at a width suggests the
             /// image repeats with a shift of Width - i.
             /// </summary>
-            private double[] Horizontaltek(GpuImage<Gray, byte> gramy)
+            private double[] Horizontaltek(GpuImage<Gray, byte> channel)
             {
-                Image<Gray, byte> gray = gramy.ToImage();
+                Image<Gray, byte> gray = channel.ToImage();
                 double[] pea = new double[gray.Width + 1];
                 int numOfIterations = gray.Width;
                 // i runs 0..Width-2. Values below 2 are skipped by the guard, so the last entries
@@ -1372,7 +1372,7 @@ namespace raltador
             {
                 List<double> high = new List<double>();
                 List<List<int>> elem = new List<List<int>>();
-                int list = 0;
+                int first = 0;
                 List<int> ele = new List<int>();
                 // If the second peak is at least 0.18 higher, the first is discarded and grouping
                 // starts from the second.
@@ -1381,17 +1381,17 @@ namespace raltador
                     high.Add(highs[1]);
                     ele.Add(peaks[1]);
                     elem.Add(ele);
-                    list = 1;
+                    first = 1;
                 }
                 else
                 {
                     high.Add(highs[0]);
                     ele.Add(peaks[0]);
                     elem.Add(ele);
-                    list = 0;
+                    first = 0;
                 }
                 int isthere = 0;
-                for (int i = list + 1; i < peaks.Count; i++)
+                for (int i = first + 1; i < peaks.Count; i++)
                 {
                     List<double> diff = new List<double>();
                     isthere = 0;
@@ -1435,16 +1435,16 @@ namespace raltador
             private int boy(IList<int> peaks)
             {
                 int[] peak = peaks.ToArray();
-                List<int> cars = new List<int>();
+                List<int> counts = new List<int>();
                 List<double> dist = new List<double>();
-                int lastly = 0;
+                int fullest = 0;
                 int final = 0;
                 // With more than 3 peaks, gaps within 5 px of a group's running mean join that
                 // group. Only the first 15 peaks are considered. The most populated group gives
                 // the period, and it is rejected when period × count ≤ 100.
                 if (peak.Length > 3)
                 {
-                    cars.Add(1);
+                    counts.Add(1);
                     dist.Add(peak[1] - peak[0]);
                     for (int i = 2; i < 15 && i < peak.Length; ++i)
                     {
@@ -1456,20 +1456,20 @@ namespace raltador
                             {
                                 // Running mean. For example, a mean of 100 over 2 gaps plus a gap
                                 // of 104 gives (200+104)/3 ≈ 101.3.
-                                dist[j] = (((cars[j]) * (dist[j])) + peak[i] - peak[i - 1]) / ((cars[j]) + 1);
-                                cars[j]++;
+                                dist[j] = (((counts[j]) * (dist[j])) + peak[i] - peak[i - 1]) / ((counts[j]) + 1);
+                                counts[j]++;
                                 joined = true;
                             }
                         }
                         if (!joined)
                         {
                             dist.Add(peak[i] - peak[i - 1]);
-                            cars.Add(1);
+                            counts.Add(1);
                         }
                     }
-                    lastly = cars.IndexOf(cars.Max());
-                    final = (int)(dist[lastly]);
-                    if ((final * (cars.Max())) <= 100)
+                    fullest = counts.IndexOf(counts.Max());
+                    final = (int)(dist[fullest]);
+                    if ((final * (counts.Max())) <= 100)
                         final = 1500;
                 }
                 else if (peak.Length == 3)
@@ -1548,9 +1548,9 @@ namespace raltador
             /// </summary>
             public double[] ExtractFeatures(string FileName)
             {
-                Bitmap kt = new Bitmap(FileName);
-                Image<Bgr, Byte> path = new Image<Bgr, byte>(kt);
-                simg2 = new GpuImage<Bgr, byte>(path);
+                Bitmap bitmap = new Bitmap(FileName);
+                Image<Bgr, Byte> image = new Image<Bgr, byte>(bitmap);
+                simg2 = new GpuImage<Bgr, byte>(image);
                 double[] X = new double[47];
                 X[0] = double.Parse(Shape());
                 double[] fy = Histolab();
@@ -1565,8 +1565,8 @@ namespace raltador
                 }
                 X[46] = rapboy(X[0]);
                 simg2.Dispose();
-                path.Dispose();
-                kt.Dispose();
+                image.Dispose();
+                bitmap.Dispose();
                 GC.Collect();
                 return X;
             }
@@ -2150,15 +2150,15 @@ namespace raltador
                     for (int j = 0; j < (simg.Width); j++)
                     {
                         // Bgr is passed as B, G, R, matching RGBtoXYZ.
-                        double[] XYZ = XYZtoLAB(RGBtoXYZ(simg[i,j].Blue, simg[i,j].Green, simg[i,j].Red));
+                        double[] LAB = XYZtoLAB(RGBtoXYZ(simg[i,j].Blue, simg[i,j].Green, simg[i,j].Red));
 
-                        ky[Convert.ToInt32(XYZ[0])] = ky[Convert.ToInt32(XYZ[0])] + 1;
+                        ky[Convert.ToInt32(LAB[0])] = ky[Convert.ToInt32(LAB[0])] + 1;
 
                         // The offsets 86.2 and 107.86 (below) move a and b into the 185 and 203
                         // bins.
-                        kba[Convert.ToInt32(XYZ[1] + 86.2)] = kba[Convert.ToInt32(XYZ[1] + 86.2)] + 1;
+                        kba[Convert.ToInt32(LAB[1] + 86.2)] = kba[Convert.ToInt32(LAB[1] + 86.2)] + 1;
 
-                        kgr[Convert.ToInt32(XYZ[2] + 107.86)] = kgr[Convert.ToInt32(XYZ[2] + 107.86)] + 1;
+                        kgr[Convert.ToInt32(LAB[2] + 107.86)] = kgr[Convert.ToInt32(LAB[2] + 107.86)] + 1;
                     }
                 }
                 for (int i = 0; i < (ky.Length); i++)
@@ -2285,8 +2285,8 @@ namespace raltador
                 {
                     for (int y = 0; y < simg.Width; y++)
                     {
-                        double[] XYZ = XYZtoLAB(RGBtoXYZ(simg[x,y].Blue, simg[x,y].Green, simg[x,y].Red));
-                        double[] con = norm(cons(rules(XYZ[0], XYZ[1], XYZ[2])));
+                        double[] LAB = XYZtoLAB(RGBtoXYZ(simg[x,y].Blue, simg[x,y].Green, simg[x,y].Red));
+                        double[] con = norm(cons(rules(LAB[0], LAB[1], LAB[2])));
                         ma[(x * simg.Width) + y] = con;
                     }
                 });
@@ -2612,10 +2612,10 @@ namespace raltador
                 else if ((cat == 2) || (cat == 3) || (cat == 4) || (cat == 5))
                 {
                     var fp = Horizontalsmoothpre(simg);
-                    int pra = boy(FindPeaks(fp, 10));
-                    int pri = boy(FindPeaks(fp, 20));
-                    int pru = boy(FindPeaks(fp, 30));
-                    temp = choose(pra, pri, pru);
+                    int period10 = boy(FindPeaks(fp, 10));
+                    int period20 = boy(FindPeaks(fp, 20));
+                    int period30 = boy(FindPeaks(fp, 30));
+                    temp = choose(period10, period20, period30);
                 }
                 GC.Collect();
                 return temp;
@@ -2625,13 +2625,13 @@ namespace raltador
                 Image<Gray, Byte> blue = img[0];
                 Image<Gray, Byte> green = img[1];
                 Image<Gray, Byte> red = img[2];
-                double[] peaks = Horizontaltek(blue);
+                double[] peakb = Horizontaltek(blue);
                 double[] peakg = Horizontaltek(green);
                 double[] peakr = Horizontaltek(red);
-                double[] peak = new double[peaks.Length];
+                double[] peak = new double[peakb.Length];
                 for (int i = 0; i < (peak.Length); ++i)
                 {
-                    peak[i] = peaks[i] + peakg[i] + peakr[i];
+                    peak[i] = peakb[i] + peakg[i] + peakr[i];
                 }
                 peak = smooth(peak);
                 return peak.ToList();
@@ -2736,24 +2736,24 @@ namespace raltador
             {
                 List<double> high = new List<double>();
                 List<List<int>> elem = new List<List<int>>();
-                int list = 0;
+                int first = 0;
                 List<int> ele = new List<int>();
                 if (highs[0] <= (highs[1] - 0.18))
                 {
                     high.Add(highs[1]);
                     ele.Add(peaks[1]);
                     elem.Add(ele);
-                    list = 1;
+                    first = 1;
                 }
                 else
                 {
                     high.Add(highs[0]);
                     ele.Add(peaks[0]);
                     elem.Add(ele);
-                    list = 0;
+                    first = 0;
                 }
                 int isthere = 0;
-                for (int i = list + 1; i < peaks.Count; i++)
+                for (int i = first + 1; i < peaks.Count; i++)
                 {
                     List<double> diff = new List<double>();
                     isthere = 0;
@@ -2795,13 +2795,13 @@ namespace raltador
             private int boy(IList<int> peaks)
             {
                     int[] peak = peaks.ToArray();
-                    List<int> cars = new List<int>();
+                    List<int> counts = new List<int>();
                     List<double> dist = new List<double>();
-                    int lastly = 0;
+                    int fullest = 0;
                     int final = 0;
                     if (peak.Length > 3)
                     {
-                        cars.Add(1);
+                        counts.Add(1);
                         dist.Add(peak[1] - peak[0]);
                         for (int i = 2; i < 15 && i < peak.Length; ++i)
                         {
@@ -2810,20 +2810,20 @@ namespace raltador
                             {
                                 if (Math.Abs(peak[i] - peak[i - 1] - dist[j]) <= 5)
                                 {
-                                    dist[j] = (((cars[j]) * (dist[j])) + peak[i] - peak[i - 1]) / ((cars[j]) + 1);
-                                    cars[j]++;
+                                    dist[j] = (((counts[j]) * (dist[j])) + peak[i] - peak[i - 1]) / ((counts[j]) + 1);
+                                    counts[j]++;
                                     joined = true;
                                 }
                             }
                             if (!joined)
                             {
                                 dist.Add(peak[i] - peak[i - 1]);
-                                cars.Add(1);
+                                counts.Add(1);
                             }
                         }
-                        lastly = cars.IndexOf(cars.Max());
-                        final = (int)(dist[lastly]);
-                        if ((final * (cars.Max())) <= 100)
+                        fullest = counts.IndexOf(counts.Max());
+                        final = (int)(dist[fullest]);
+                        if ((final * (counts.Max())) <= 100)
                             final = 1500;
                     }
                     else if (peak.Length == 3)
@@ -2895,8 +2895,8 @@ namespace raltador
             /// </summary>
             public double[] ExtractFeatures(string FileName)
             {
-                Bitmap kt = new Bitmap(FileName);
-                simg = new Image<Bgr, byte>(kt);
+                Bitmap bitmap = new Bitmap(FileName);
+                simg = new Image<Bgr, byte>(bitmap);
                 double[] X = new double[47];
                 X[0] = double.Parse(Shape());
                 double[] fy = Histolab();
@@ -2910,7 +2910,7 @@ namespace raltador
                     X[i + 31] = rl[i];
                 }
                 X[46] = rapboy(X[0]);
-                kt.Dispose();
+                bitmap.Dispose();
                 simg.Dispose();
                 GC.Collect();
                 return X;
