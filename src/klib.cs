@@ -311,7 +311,7 @@ namespace raltador
             /// Sorts every contour into counters and maps the totals to a category string "1".."5".
             /// The order of the final tests decides ties, so reordering them changes categories.
             /// </summary>
-            private string DrawContourdata(Contour<Point>[] contours)
+            private string ClassifyContours(Contour<Point>[] contours)
             {
                 int CircleCount = 0;
                 int TriangleCount = 0;
@@ -470,7 +470,7 @@ namespace raltador
             /// width×hor, divided by 2500. For example, width 500, hor 10, and a deviation of 12.5
             /// in every channel give 3·5000·12.5/2500 = 75.
             /// </summary>
-            private string Vertical2(GpuImage<Bgr, byte> simg2, int hor)
+            private string MiddleBandDeviation(GpuImage<Bgr, byte> simg2, int hor)
             {
                 int temp;
                 // PyrDown then PyrUp blurs each channel at the original size, so single-pixel
@@ -652,15 +652,15 @@ namespace raltador
                 if (contours != null)
                     contour = CalcContour(contours, contour);
                 Contour<Point>[] contourarray = contour.ToArray();
-                temp = DrawContourdata(contourarray);
+                temp = ClassifyContours(contourarray);
 
-                // Category 1 becomes 6 when rows barely repeat vertically (score ≤ 30). Vertical2
-                // runs only when the first test fails, because && short-circuits.
+                // Category 1 becomes 6 when rows barely repeat vertically (score ≤ 30).
+                // MiddleBandDeviation runs only when the first test fails, as && short-circuits.
                 if ((temp == "1") && double.Parse(Vertical(simg2, 10)) <= 30)
                 {
                     temp = "6";
                 }
-                else if ((temp == "1") && (double.Parse(Vertical2(simg2, 10)) >= 75))
+                else if ((temp == "1") && (double.Parse(MiddleBandDeviation(simg2, 10)) >= 75))
                 {
                     temp = "6";
                 }
@@ -1631,7 +1631,7 @@ namespace raltador
             /// Same counters, thresholds and decision order as the CUDA variant. Both must stay
             /// identical for the two back ends to agree.
             /// </summary>
-            private string DrawContourdata(Contour<Point>[] contours)
+            private string ClassifyContours(Contour<Point>[] contours)
             {
                 int CircleCount = 0;
                 int TriangleCount=0;
@@ -1869,7 +1869,7 @@ namespace raltador
             /// by 2500. For example, width 500, hor 10 and a deviation of 12.5 in each channel give
             /// 75.
             /// </summary>
-            private string Vertical2(Image<Bgr, byte> simg, int hor)
+            private string MiddleBandDeviation(Image<Bgr, byte> simg, int hor)
             {
                 int temp;
                 agimg = simg[0].Convert<Gray, byte>().PyrDown().PyrUp();
@@ -1983,14 +1983,14 @@ namespace raltador
                 if (contours != null)
                     contour = CalcContour(contours, contour);
                 Contour<Point>[] contourarray = contour.ToArray();
-                temp = DrawContourdata(contourarray);
+                temp = ClassifyContours(contourarray);
 
-                // Vertical2 is evaluated only when the first test fails.
+                // MiddleBandDeviation is evaluated only when the first test fails.
                 if ((temp == "1") && double.Parse(Vertical(simg, 10)) <= 30)
                 {
                     temp = "6";
                 }
-                else if ((temp == "1") && (double.Parse(Vertical2(simg, 10)) >= 75))
+                else if ((temp == "1") && (double.Parse(MiddleBandDeviation(simg, 10)) >= 75))
                 {
                     temp = "6";
                 }
