@@ -274,12 +274,12 @@ namespace raltador
             Image<Gray, byte> gimg;
             Image<Gray, byte> gimg2;
             Image<Gray, byte> gimg3;
-            GpuImage<Gray, byte> gray0gup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, byte> gray1gup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, byte> gray2gup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, byte> agimggup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, byte> agimg2gup = new GpuImage<Gray, byte>();
-            GpuImage<Gray, byte> agimg3gup = new GpuImage<Gray, byte>();
+            GpuImage<Gray, byte> gray0gup;
+            GpuImage<Gray, byte> gray1gup;
+            GpuImage<Gray, byte> gray2gup;
+            GpuImage<Gray, byte> agimggup;
+            GpuImage<Gray, byte> agimg2gup;
+            GpuImage<Gray, byte> agimg3gup;
 
             public kgpu(double[,] v1, double[,] v2, double[,] v3)
             {

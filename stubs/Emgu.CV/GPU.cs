@@ -32,11 +32,6 @@ namespace Emgu.CV.GPU
             Host = image.Convert<TColor, TDepth>();
         }
 
-        public GpuImage(Size size)
-        {
-            Host = new Image<TColor, TDepth>(size);
-        }
-
         public Size Size
         {
             get { return Host.Size; }
